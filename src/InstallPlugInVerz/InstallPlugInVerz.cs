@@ -24,7 +24,7 @@ namespace InstallPlugInVerz
                 {
                     String pluginPath = args[1].Trim();
                     String acadPath = args[2].Trim();
-                    if (!acadPath.EndsWith("\\")) acadPath = acadPath + "\\";
+                    if (!acadPath.EndsWith(Path.DirectorySeparatorChar.ToString())) acadPath = acadPath + Path.DirectorySeparatorChar;
 
                     if (mod > 0)
                     {
@@ -129,7 +129,7 @@ namespace InstallPlugInVerz
                     }
                     else
                     {
-                        probingNode = configXml.CreateNode(XmlNodeType.Element, "probing", null);
+                        probingNode = configXml.CreateNode(XmlNodeType.Element, "probing", "urn:schemas-microsoft-com:asm.v1");
                         privatePath = configXml.CreateAttribute("privatePath");
                         privatePath.Value = pluginPath;
 
@@ -142,7 +142,7 @@ namespace InstallPlugInVerz
                 {
                     assemblyBinding = configXml.CreateNode(XmlNodeType.Element, "assemblyBinding", "urn:schemas-microsoft-com:asm.v1");
 
-                    probingNode = configXml.CreateNode(XmlNodeType.Element, "probing", null);
+                    probingNode = configXml.CreateNode(XmlNodeType.Element, "probing", "urn:schemas-microsoft-com:asm.v1");
                     privatePath = configXml.CreateAttribute("privatePath");
                     privatePath.Value = pluginPath;
 
