@@ -78,14 +78,13 @@ namespace InstallPlugInVerz.Tests
         }
 
         [Theory]
-        [InlineData("+", "MyPlug")]
-        [InlineData("*", "MyPlug", "ACAD")]
+        [InlineData("+")]
+        [InlineData("*", "MyPlug")]
         public void WrongArgumentsPrintTheHelpAndLeaveTheFile(params String[] args)
         {
             File.WriteAllText(ConfigFile, WithProbing);
-            if (args.Length == 3) args[2] = acadFolder;
 
-            String output = Run(args);
+            String output = Run([.. args, acadFolder]);
 
             Assert.Contains("InstallPlugInVerz [+/-] [pathToPlugIn] [ACAD.exe-Path]", output);
             Assert.Equal(WithProbing, File.ReadAllText(ConfigFile));
