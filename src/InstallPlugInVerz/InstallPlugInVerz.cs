@@ -49,7 +49,7 @@ namespace InstallPlugInVerz
 
         private static bool addPluginPath(String pluginPath, String acadPath)
         {
-            bool _Ok = false;
+            bool changed = false;
             ConfigXmlDocument configXml = null;
             XmlNode assemblyBinding = null;
             XmlNode probingNode = null;
@@ -116,7 +116,7 @@ namespace InstallPlugInVerz
                             }
 
                             privatePath.Value = privatePathS;
-                            _Ok = true;
+                            changed = true;
                         }
                         else
                         {
@@ -124,7 +124,7 @@ namespace InstallPlugInVerz
                             privatePath.Value = pluginPath;
 
                             probingNode.Attributes.Append(privatePath);
-                            _Ok = true;
+                            changed = true;
                         }
                     }
                     else
@@ -135,7 +135,7 @@ namespace InstallPlugInVerz
 
                         probingNode.Attributes.Append(privatePath);
                         assemblyBinding.AppendChild(probingNode);
-                        _Ok = true;
+                        changed = true;
                     }
                 }
                 else
@@ -175,12 +175,12 @@ namespace InstallPlugInVerz
                         runtime.AppendChild(assemblyBinding);
                     }
                     
-                    _Ok = true;
+                    changed = true;
                 }
             }
             finally
             {
-                if(_Ok && configXml != null)
+                if(changed && configXml != null)
                 {
                     configXml.Save(acadPath + "acad.exe.config");
                 }
@@ -192,7 +192,7 @@ namespace InstallPlugInVerz
 
         private static bool removePluginPath(String pluginPath, String acadPath)
         {
-            bool _Ok = false;
+            bool changed = false;
             ConfigXmlDocument configXml = null;
             XmlNode assemblyBinding = null;
             XmlNode probingNode = null;
@@ -237,12 +237,12 @@ namespace InstallPlugInVerz
                                         if (privatePathList[i].ToLower().Trim().Equals(pluginPath.ToLower().Trim()))
                                         {
                                             privatePathList.Remove(privatePathList[i]);
-                                            _Ok = true;
+                                            changed = true;
                                             break;
                                         }
                                     }
                                     
-                                    if(_Ok)
+                                    if(changed)
                                     {
                                         privatePathS = privatePathList.Count > 0 ? privatePathList[0] : "";
                                         if (privatePathList.Count > 1)
@@ -287,7 +287,7 @@ namespace InstallPlugInVerz
             }
             finally
             {
-                if (_Ok && configXml != null)
+                if (changed && configXml != null)
                 {
                     configXml.Save(acadPath + "acad.exe.config");
                 }
